@@ -1,9 +1,5 @@
 using System.Text.Json.Nodes;
 using QualaLio.Core;
-using QualaLio.Core.Integration.ServiceCategories;
-using QualaLio.Core.Integration.ServiceEngineers;
-using QualaLio.Core.Integration.Items;
-using QualaLio.Core.Snapshots;
 
 namespace QualaLio.Mcp;
 

@@ -69,3 +69,18 @@ public sealed record TypeCount(string Type, int Count);
 /// <param name="Creator">The creator's name.</param>
 /// <param name="Count">How many items share that creator id.</param>
 public sealed record CreatorCount(string CreatorId, string Creator, int Count);
+
+/// <summary>
+/// One item row of a page of items.
+/// </summary>
+/// <param name="Id">The item id rendered as <see cref="System.Guid"/> text.</param>
+/// <param name="Name">The item name.</param>
+/// <param name="Type">The item type name.</param>
+/// <param name="CreatorId">The creator id rendered as <see cref="System.Guid"/> text.</param>
+/// <param name="FolderId">The id of the folder holding the item, rendered as <see cref="System.Guid"/> text.</param>
+public sealed record ItemEntry(
+    string Id,
+    string Name,
+    string Type,
+    string CreatorId,
+    string FolderId);

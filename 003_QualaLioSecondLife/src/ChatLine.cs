@@ -1,5 +1,3 @@
-using QualaLio.Core.Chat;
-
 namespace QualaLio.SecondLife;
 
 /// <summary>A single chat message with its time, channel and sender.</summary>

@@ -1,4 +1,4 @@
 namespace QualaLio.Core.Plans;
 
-/// <summary>Live counters from <see cref="MovePlanRunner.Run"/>.</summary>
-public readonly record struct RunProgress(int Finished, int Total, int Done, int Skipped, int Failed, string Current);
+/// <summary>Live counters from <see cref="MovePlanRunner.RunAsync"/>.</summary>
+public readonly record struct RunProgress(int Finished, int Total, int Done, int Skipped, int Failed, string? Current);
