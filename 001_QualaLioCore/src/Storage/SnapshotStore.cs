@@ -56,14 +56,13 @@ public sealed class SnapshotStore
         await using var connection = Open();
         await using var transaction = connection.BeginTransaction();
 
-        var insertPlan = Command(connection, """
+        var id = (long)(await Command(connection, """
             INSERT INTO move_plans (agent_id, snapshot_id, name, created_utc, status)
             VALUES ($agent, $snapshot, $name, $created, $status);
             SELECT last_insert_rowid();
             """,
             ("$agent", plan.AgentId), ("$snapshot", plan.SnapshotId), ("$name", plan.Name),
-            ("$created", Time(plan.CreatedUtc)), ("$status", plan.Status.ToString()));
-        var id = (long)(await insertPlan.ExecuteScalarAsync(ct))!;
+            ("$created", Time(plan.CreatedUtc)), ("$status", plan.Status.ToString())).ExecuteScalarAsync(ct))!;
 
         foreach (var move in plan.Moves)
         {
