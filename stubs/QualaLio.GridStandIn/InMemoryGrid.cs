@@ -12,9 +12,8 @@ namespace QualaLio.GridStandIn;
 public sealed class InMemoryGrid(InventorySnapshot snapshot) : IInventoryMover
 {
     /// <summary>Each item's and folder's parent folder; the top-level folder's is null.</summary>
-    private readonly Dictionary<Guid, Guid?> _parents = snapshot.Folders.Select(f => (f.Id, f.ParentId))
-        .Concat(snapshot.Items.Select(i => (i.Id, (Guid?)i.ParentId)))
-        .ToDictionary(p => p.Id, p => p.Item2);
+    private readonly Dictionary<Guid, Guid?> _parents = new(snapshot.Folders.Select(f => KeyValuePair.Create(f.Id, f.ParentId))
+        .Concat(snapshot.Items.Select(i => KeyValuePair.Create(i.Id, (Guid?)i.ParentId))));
 
     /// <summary>The folder that holds the item or folder now, or null when there is none.</summary>
     public Guid? ParentOf(Guid id) => _parents.GetValueOrDefault(id);
