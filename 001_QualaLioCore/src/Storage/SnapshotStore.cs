@@ -45,9 +45,7 @@ public sealed class SnapshotStore
 
         _connectionString = new SqliteConnectionStringBuilder { DataSource = databasePath }.ToString();
         using var connection = Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = Schema;
-        command.ExecuteNonQuery();
+        Command(connection, Schema).ExecuteNonQuery();
     }
 
     /// <summary>Saves the plan and its moves in one transaction; returns the plan with its new Id.</summary>
