@@ -71,6 +71,21 @@ public class RunnerTests
     }
 
     [Fact]
+    public async Task An_item_moved_twice_is_marked_undone_only_for_the_inverses_that_confirmed()
+    {
+        var plan = await _store.SaveMovePlanAsync(MovePlan.CreateDraft(Guid.NewGuid(), 7, "Twice", [
+            new PlannedMove(0, MoveKind.Item, _hat.Id, "Hat", Root, _box.Id),
+            new PlannedMove(0, MoveKind.Item, _hat.Id, "Hat", _box.Id, Root),
+        ]) with { Status = PlanStatus.Approved }, default);
+        using var cancel = new CancellationTokenSource();
+
+        var (original, _) = await Runner().UndoAsync(await Runner().RunAsync(plan), new CancelAfterFirst(cancel), cancel.Token);
+
+        Assert.Equal([MoveStatus.Done, MoveStatus.Undone], original.Moves.Select(m => m.Status));
+        Assert.Equal(_box.Id, _grid.ParentOf(_hat.Id));
+    }
+
+    [Fact]
     public async Task Unsaved_draft_and_unknown_plans_are_refused()
     {
         var plan = await SavedPlan();

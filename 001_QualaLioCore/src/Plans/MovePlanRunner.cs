@@ -282,7 +282,8 @@ public sealed class MovePlanRunner
         var undone = original.Moves
             .Where(m => m.Status == MoveStatus.Done && m.Kind != MoveKind.CreateFolder)
             .OrderByDescending(m => m.Sequence)
-            .Select(m => m with { FromFolderId = m.ToFolderId, ToFolderId = m.FromFolderId });
+            .Select(m => m with { FromFolderId = m.ToFolderId, ToFolderId = m.FromFolderId })
+            .ToList();
 
         // An undo plan doesn't remove folders: CreateFolder moves are left out above.
         var undoPlan = MovePlan.CreateDraft(
@@ -298,14 +299,16 @@ public sealed class MovePlanRunner
         var saved = await _store.SaveMovePlanAsync(undoPlan, CancellationToken.None);
         var completed = await RunAsync(saved, progress, ct);
 
-        // Mark each original move as undone only once its inverse has actually confirmed.
-        var undoneIds = completed.Moves
+        // Mark each original move as undone only once its own inverse has actually confirmed: the
+        // undo plan numbers its moves in the order of undone, so an inverse's Sequence names its
+        // original even when one item was moved twice.
+        var undoneSequences = completed.Moves
             .Where(m => m.Status == MoveStatus.Done)
-            .Select(m => m.ObjectId)
+            .Select(m => undone[m.Sequence - 1].Sequence)
             .ToHashSet();
 
         foreach (var move in original.Moves.Where(
-                     m => m.Status == MoveStatus.Done && undoneIds.Contains(m.ObjectId)))
+                     m => m.Status == MoveStatus.Done && undoneSequences.Contains(m.Sequence)))
         {
             await _store.SetMoveStatusAsync(original.Id, move.Sequence, MoveStatus.Undone, null,
                 CancellationToken.None);
