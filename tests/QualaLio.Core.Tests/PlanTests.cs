@@ -144,6 +144,22 @@ public class PlanTests
     }
 
     [Fact]
+    public void Two_folder_moves_cannot_together_make_a_loop()
+    {
+        var a = Folder("A");
+        var b = Folder("B");
+        var sub = Folder("Sub", a.Id);
+        var plan = MovePlan.CreateDraft(Guid.NewGuid(), 7, "Plan", [
+            new PlannedMove(0, MoveKind.Folder, a.Id, "A", Root, b.Id),
+            new PlannedMove(0, MoveKind.Folder, b.Id, "B", Root, sub.Id),
+        ]);
+
+        var problem = Assert.Single(MovePlanValidator.Validate(plan, Snapshot([a, b, sub])));
+
+        Assert.Equal((2, "A folder can't be moved into itself or one of its own subfolders."), (problem.Sequence, problem.Message));
+    }
+
+    [Fact]
     public void Patcher_applies_only_recorded_outcomes()
     {
         var box = Folder("Box");

@@ -84,6 +84,10 @@ public static class MovePlanValidator
         // but only once it exists.
         HashSet<Guid> created = [];
 
+        // The tree as the plan's accepted folder moves leave it, so two moves can't together put a
+        // folder inside one of its own subfolders.
+        Dictionary<Guid, InventoryFolderRecord> afterMoves = new(folders);
+
         // An empty plan is still a problem, so it can never pass validation by having nothing to
         // check.
         if (plan.Moves.Count == 0)
@@ -211,7 +215,7 @@ public static class MovePlanValidator
 
             // A folder must not be moved into itself or one of its own subfolders.
             if (move.Kind == MoveKind.Folder && IsSelfOrDescendant(
-                move.ToFolderId, move.ObjectId, folders))
+                move.ToFolderId, move.ObjectId, afterMoves))
             {
                 Problem("A folder can't be moved into itself or one of its own subfolders.");
                 continue;
@@ -226,6 +230,10 @@ public static class MovePlanValidator
             {
                 Problem($"It is inside \"{movedAncestor.Name}\", which this plan also moves. " +
                     "Remove one of the two.");
+            }
+            else if (move.Kind == MoveKind.Folder)
+            {
+                afterMoves[move.ObjectId] = afterMoves[move.ObjectId] with { ParentId = move.ToFolderId };
             }
         }
 
