@@ -71,14 +71,16 @@ public class RuleTests
         var noCondition = new InventoryRule("All", Root);
         var intoTrash = new InventoryRule("Bin", trash.Id, NameContains: "Hat");
         var off = new InventoryRule("Off", Root, NameContains: "Hat", Enabled: false);
+        var blank = new InventoryRule("Blank", Root, TypeLabel: "", NameContains: "  ");
         Assert.False(noCondition.HasCondition);
 
-        var run = RuleEngine.Evaluate(snapshot, [noCondition, intoTrash, off]);
+        var run = RuleEngine.Evaluate(snapshot, [noCondition, intoTrash, off, blank]);
 
         Assert.Empty(run.Matches);
         Assert.Equal([
             "Add at least one condition; a rule without one would match everything.",
             "Nothing may be moved into the target folder.",
+            "Add at least one condition; a rule without one would match everything.",
         ], run.Outcomes.Select(o => o.Problem));
     }
 

@@ -15,9 +15,9 @@ public sealed record InventoryRule(
     string? NewSubfolder = null)
 {
     /// <summary>
-    /// False when no condition is set; such a rule would otherwise match every item, so callers can
-    /// use this to spot it.
+    /// False when no condition is set (a blank text counts as unset, as matching skips it); such a
+    /// rule would otherwise match every item, so callers can use this to spot it.
     /// </summary>
     public bool HasCondition =>
-        TypeLabel is not null || CreatorId is not null || NameContains is not null || InsideFolderId is not null;
+        !string.IsNullOrWhiteSpace(TypeLabel) || CreatorId is not null || !string.IsNullOrWhiteSpace(NameContains) || InsideFolderId is not null;
 }
