@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace QualaLio.Core.Plans;
 
-/// <summary>A planned move batch (<c>move_plans</c>, docs/06_Data_Model.md).</summary>
+/// <summary>A planned move batch (<c>move_plans</c>).</summary>
 public sealed record MovePlan(
     long Id,
     Guid AgentId,

@@ -2,7 +2,7 @@ using System;
 
 namespace QualaLio.Core.Plans;
 
-/// <summary>One step of a plan (<c>planned_moves</c>, docs/06_Data_Model.md); the
+/// <summary>One step of a plan (<c>planned_moves</c>); the
 /// source names are snapshotted so the plan survives later snapshot refreshes.</summary>
 public sealed record PlannedMove(
     int Sequence,

@@ -3,7 +3,7 @@ using QualaLio.Core.Models;
 
 namespace QualaLio.Core.Previews;
 
-/// <summary>Preview eligibility for inventory items, resolving links to their targets (docs/10_Previews.md:15).</summary>
+/// <summary>Preview eligibility for inventory items, resolving links to their targets.</summary>
 public static class ItemPreview
 {
     /// <summary>Whether an item is itself a texture; links never are.</summary>
@@ -39,8 +39,7 @@ public static class ItemPreview
     public static Guid NotecardCacheKey(InventoryItemRecord notecard) =>
         notecard.AssetId != Guid.Empty ? notecard.AssetId : notecard.Id;
 
-    /// <summary>Whether the item can be saved: owner has Transfer, Modify and Copy
-    /// (docs/10_Previews.md:40).</summary>
+    /// <summary>Whether the item can be saved: owner has Transfer, Modify and Copy.</summary>
     public static bool CanSave(InventoryItemRecord item) =>
         item.Permissions.OwnerCan(PermissionBits.Transfer | PermissionBits.Modify | PermissionBits.Copy);
 

@@ -3,11 +3,11 @@ using System.Text.Json;
 
 namespace QualaLio.Core.Previews;
 
-/// <summary>One embedded-item tag from a notecard body (docs/10_Previews.md:23).</summary>
+/// <summary>One embedded-item tag from a notecard body.</summary>
 public sealed record EmbeddedItem(string Name, string InventoryType, string AssetType);
 
 /// <summary>A notecard's cached body: the text without the embedded-item tags, plus the tags
-/// in order (docs/10_Previews.md:23).</summary>
+/// in order.</summary>
 public sealed record NotecardContent(string Text, IReadOnlyList<EmbeddedItem> EmbeddedItems)
 {
     /// <summary>The cache encoding: UTF-8 JSON.</summary>

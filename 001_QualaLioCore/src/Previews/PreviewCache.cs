@@ -5,8 +5,7 @@ using System.Linq;
 namespace QualaLio.Core.Previews;
 
 /// <summary>
-/// An on-disk preview cache with a size limit and least-recently accessed trimming
-/// (docs/10_Previews.md:17–19). Keyed by asset id.
+/// An on-disk preview cache with a size limit and least-recently accessed trimming. Keyed by asset id.
 /// </summary>
 public sealed class PreviewCache(string directory, string extension, long maxBytes)
 {
@@ -14,11 +13,11 @@ public sealed class PreviewCache(string directory, string extension, long maxByt
     public string Extension { get; } = extension;
     public long MaxBytes { get; } = maxBytes;
 
-    /// <summary>The 500 MB texture cache (docs/10_Previews.md:18).</summary>
+    /// <summary>The 500 MB texture cache.</summary>
     public static PreviewCache Textures { get; } = new(
         AppPaths.TextureCacheDirectory, ".png", 500L * 1024 * 1024);
 
-    /// <summary>The 50 MB notecard cache (docs/10_Previews.md:19).</summary>
+    /// <summary>The 50 MB notecard cache.</summary>
     public static PreviewCache Notecards { get; } = new(
         AppPaths.NotecardCacheDirectory, ".json", 50L * 1024 * 1024);
 
@@ -70,8 +69,7 @@ public sealed class PreviewCache(string directory, string extension, long maxByt
 
     public void Clear() { foreach (var f in Files()) TryDelete(f); }
 
-    /// <summary>Remove the least recently accessed files until under the limit
-    /// (docs/10_Previews.md:17).</summary>
+    /// <summary>Remove the least recently accessed files until under the limit.</summary>
     public void Trim()
     {
         // Oldest access first. The ".tmp" files do not match the extension filter, so they are
