@@ -124,7 +124,7 @@ public sealed class MovePlanBuilder
         => _snapshot.Folders.Where(f => MovePlanValidator.CanMoveInto(f.Id, _folders));
 
     /// <summary>
-    /// Make sure a folder exists to move things into. If name already exists, reuse it. Helps avoid unecessary folder creation. If it doesn't exist, make a new folder and return that id.
+    /// Make sure a folder exists to move things into. If name already exists, reuse it. Helps avoid unnecessary folder creation. If it doesn't exist, make a new folder and return that id.
     /// </summary>
     public Guid EnsureFolder(Guid parentId, string name)
     {

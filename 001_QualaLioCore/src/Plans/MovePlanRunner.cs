@@ -67,7 +67,7 @@ public sealed class MovePlanRunner
         }
 
         // Cancellation is checked between moves below, and every write here must still
-        // land:arriving at a plan with its status left at Approved is worse than a slow
+        // land: arriving at a plan with its status left at Approved is worse than a slow
         // shutdown.
         await _store.SetPlanStatusAsync(plan.Id, PlanStatus.Running, CancellationToken.None);
 
