@@ -279,7 +279,7 @@ public sealed class MovePlanRunner
 
         // Inverses run newest first, and each swaps FromFolderId and ToFolderId, so an item moved
         // twice goes back through the same steps in reverse.
-        var undone = original.Moves
+        var inverses = original.Moves
             .Where(m => m.Status == MoveStatus.Done && m.Kind != MoveKind.CreateFolder)
             .OrderByDescending(m => m.Sequence)
             .Select(m => m with { FromFolderId = m.ToFolderId, ToFolderId = m.FromFolderId })
@@ -290,7 +290,7 @@ public sealed class MovePlanRunner
             original.AgentId,
             original.SnapshotId,
             "Undo: " + original.Name,
-            undone) with
+            inverses) with
         {
             Status = PlanStatus.Approved,
         };
@@ -300,11 +300,11 @@ public sealed class MovePlanRunner
         var completed = await RunAsync(saved, progress, ct);
 
         // Mark each original move as undone only once its own inverse has actually confirmed: the
-        // undo plan numbers its moves in the order of undone, so an inverse's Sequence names its
+        // undo plan numbers its moves in the order of inverses, so an inverse's Sequence names its
         // original even when one item was moved twice.
         var undoneSequences = completed.Moves
             .Where(m => m.Status == MoveStatus.Done)
-            .Select(m => undone[m.Sequence - 1].Sequence)
+            .Select(m => inverses[m.Sequence - 1].Sequence)
             .ToHashSet();
 
         foreach (var move in original.Moves.Where(
